@@ -1,0 +1,45 @@
+using AutoMate.Plugins.Cryptography.Actions;
+using AutoMate.Plugins.Cryptography.Binders.Cryptography;
+using AutoMate.Resources.Plugins.Cryptography;
+
+namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
+{
+    /// <summary>
+    /// Verify step registered under the cryptography action; the legacy tag AMVERIFY maps older
+    /// task definitions onto it.
+    /// </summary>
+    [ActivityMetadata(
+        ResourceClass = typeof(R),
+        LabelResource = "ActivityLabelCryptographyVerify",
+        TitleResource = "ActivityTitleCryptographyVerify",
+        CategoryResource = "CategoryGeneral",
+        KeywordsResource = "ActivityKeywordsCryptographyVerify",
+        HelpId = 1001609)]
+    [Activity(
+        Id = "verify",
+        BelongsTo = typeof(CryptographyAction),
+        BinderType = typeof(VerifyBinder))]
+    [LegacyActivity(ActionTag = "AMVERIFY")]
+    public class VerifyActivity : ActivityInfo
+    {
+        /// <summary>
+        /// Builds the readable summary of the verify step; it has the same layout as the sign step.
+        /// </summary>
+        public override void DescribeStep(DescribeStepArgs args)
+        {
+            // Returns null for a binder that is not a VerifyBinder, and the next line would then
+            // throw.
+            var binder = args.Binder as VerifyBinder;
+
+            // Source and destination fill the verify resource string in that order.
+            args.Builder.AppendFormat(R.ActivitySDCryptographyVerify, binder.Source, binder.Destination);
+            // Shares the key ring resource string with the sign step, so a change to that string
+            // affects both summaries.
+            args.Builder.AppendFormat(R.ActivitySDCryptographyKeyRings, binder.PublicKeyRing, binder.SecretKeyRing);
+            // The dataset clause appears only when a result dataset name is given.
+            if (!string.IsNullOrEmpty(binder.ResultDataset))
+                args.Builder.AppendFormat(R.ActivitySDCryptographyVerifyDataset, binder.ResultDataset);
+        }
+
+    }
+}
