@@ -418,7 +418,7 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 			RecipientsCollection.Clear();
 			// Only the fields belonging to the selected encryption type are loaded. The others
 			// keep their earlier values.
-			if (EncryptionType == LegacyEncryptType.Auto || EncryptionType == LegacyEncryptType.OpenPgpKey)
+			if (EncryptionType == LegacyEncryptType.OpenPgpPassphrase || EncryptionType == LegacyEncryptType.OpenPgpKey)
 			{
 				foreach (var recipient in p.GetObjects<Recipient>())
 				{
@@ -470,10 +470,8 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 				p.Set(PLegacyEncryptType, EncryptionType);
 
 			p.RemoveObjects();
-			if (EncryptionType == LegacyEncryptType.Auto || EncryptionType == LegacyEncryptType.OpenPgpKey)
+			if (EncryptionType == LegacyEncryptType.OpenPgpPassphrase || EncryptionType == LegacyEncryptType.OpenPgpKey)
 			{
-				// Inside this branch the type is Auto or OpenPgpKey, so this condition is never
-				// true and the passphrase is not saved for these types.
 				if (EncryptionType == LegacyEncryptType.OpenPgpPassphrase)
 				{
 					if (!string.IsNullOrEmpty(Passphrase)) p.Set(PPassphrase, context.Encrypt(Passphrase));
