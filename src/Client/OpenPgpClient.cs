@@ -391,9 +391,9 @@ namespace AutoMate.Plugins.Cryptography.Client
 
                     // Set internal properties
                     pgpWriter.SignBufferingMethod = TSBPGPSignBufferingMethod.sbmBufferedSigning;
-                    // The construct's value is cast straight to the library constant here, without
-                    // the index shift applied in Encrypt.
-                    pgpWriter.SymmetricKeyAlgorithm = (int)construct.SymmetricKeyAlgorithm;
+                    // The construct's enum and the library's algorithm constants diverge from
+                    // index 5 upward, so values from 5 are shifted by two, as in Encrypt.
+                    pgpWriter.SymmetricKeyAlgorithm = (int)construct.SymmetricKeyAlgorithm + ((int)construct.SymmetricKeyAlgorithm >= 5 ? 2 : 0);
 
                     // Check if hash algorithm specified
                     if (construct.HashAlgorithm != HashAlgo.Auto)
@@ -962,8 +962,7 @@ namespace AutoMate.Plugins.Cryptography.Client
                     {
                         // The construct's enum and the library's algorithm constants diverge from
                         // index 5 upward. Values 0 to 4 pass through unchanged, while 5 becomes 7,
-                        // 6 becomes 8, and so on. This mapping is applied only in Encrypt and not
-                        // in EncryptAndSign.
+                        // 6 becomes 8, and so on. EncryptAndSign applies the same mapping.
                         pgpWriter.SymmetricKeyAlgorithm = pgpWriter.SymmetricKeyAlgorithm + 2;
                     }
 

@@ -1,8 +1,13 @@
+using System.Linq;
 using AutoMate.Common.Attributes;
 using AutoMate.Common.ExtensionMethods;
 using AutoMate.Common.Plugins.Activities;
 using AutoMate.Plugins.Cryptography.Actions;
 using AutoMate.Plugins.Cryptography.Binders.Cryptography;
+using AutoMate.Plugins.Cryptography.Client;
+using AutoMate.Plugins.Cryptography.Constructs;
+using AutoMate.Plugins.Cryptography.Data;
+using AutoMate.Plugins.Cryptography.Helpers;
 using AutoMate.Resources.Plugins.Cryptography;
 
 namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
@@ -33,6 +38,43 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
             // or empty. The description then ends with the key rings.
             if (!string.IsNullOrEmpty(binder.ResultDataset))
                 args.Builder.AppendFormat(R.ActivitySDCryptographyDecryptAndVerifyDataset, binder.ResultDataset);
+        }
+
+        public override void Execute(ExecuteArgs args)
+        {
+            var binder = args.Binder as DecryptAndVerifyBinder;
+            string source = binder.RSource, destination = binder.RDestination;
+            StepFiles.CheckKeyRings(binder.RPublicKeyRing, binder.RSecretKeyRing);
+            var sources = StepFiles.Sources(source, StepFiles.Filter(binder));
+            var recipients = binder.RecipientsCollection.Cast<LegacyKey>().ToList();
+            var signers = binder.SignersCollection.Cast<LegacyKey>().ToList();
+
+            // Each source is decrypted and checked on its own and gives the verify row the client
+            // fills in.
+            var run = new StepRun();
+            foreach (var file in sources)
+            {
+                var construct = new DecryptAndVerifyConstruct
+                {
+                    Source = file,
+                    Destination = StepFiles.Destination(file, destination, sources.Count, null, binder.RemoveExtension),
+                    Passphrase = binder.Passphrase,
+                    PublicKeyRing = binder.PublicKeyRing,
+                    SecretKeyRing = binder.SecretKeyRing,
+                    Recipients = recipients,
+                    Signers = signers,
+                    AutoVerify = binder.AutoVerify,
+                    ExtractTar = binder.ExtractTARArchive,
+                    UseNewFeatures = binder.UseNewFeatures,
+                    UseOldPackets = binder.UseOldPackets
+                };
+                run.Verify(construct.Source, construct.Destination, () =>
+                {
+                    StepFiles.CheckOverwrite(binder, construct.Source, construct.Destination);
+                    return new OpenPgpClient().DecryptAndSign(construct);
+                });
+            }
+            run.Finish(args.Context, binder.ResultDataset, StepRun.As(CryptographyErrors.DecryptAndVerifyFailed));
         }
     }
 }

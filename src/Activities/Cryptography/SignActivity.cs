@@ -1,5 +1,12 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using AutoMate.Plugins.Cryptography.Actions;
 using AutoMate.Plugins.Cryptography.Binders.Cryptography;
+using AutoMate.Plugins.Cryptography.Client;
+using AutoMate.Plugins.Cryptography.Constructs;
+using AutoMate.Plugins.Cryptography.Data;
+using AutoMate.Plugins.Cryptography.Helpers;
 using AutoMate.Resources.Plugins.Cryptography;
 
 namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
@@ -39,6 +46,58 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
             // null name leaves it out.
             if (!string.IsNullOrEmpty(binder.ResultDataset))
                 args.Builder.AppendFormat(R.ActivitySDCryptographySignDataset, binder.ResultDataset);
+        }
+
+        /// <summary>
+        /// Signs each source into its destination, or all of them into the one destination with
+        /// TAR, giving a row per signed output.
+        /// </summary>
+        public override void Execute(ExecuteArgs args)
+        {
+            var binder = args.Binder as SignBinder;
+            string source = binder.RSource, destination = binder.RDestination;
+            StepFiles.CheckKeyRings(binder.RPublicKeyRing, binder.RSecretKeyRing);
+            var sources = StepFiles.Sources(source, StepFiles.Filter(binder));
+            var signers = binder.SignersCollection.Cast<LegacyKey>().ToList();
+
+            // An archive is compared with its newest source.
+            var run = new StepRun();
+            foreach (var file in binder.TAR ? new List<string> { source } : sources)
+            {
+                var construct = new SignConstruct
+                {
+                    Source = file,
+                    Destination = binder.TAR ? destination
+                        : StepFiles.Destination(file, destination, sources.Count, binder.AppendExtension, null),
+                    Armor = binder.Armor,
+                    Compress = binder.CompressionAlgorithm != CompressionAlgo.None,
+                    CompressionMode = binder.CompressionAlgorithm,
+                    HashAlgorithm = binder.HashAlgorithm,
+                    PublicKeyRing = binder.PublicKeyRing,
+                    SecretKeyRing = binder.SecretKeyRing,
+                    Signers = signers,
+                    TARArchive = binder.TAR,
+                    SourceFiles = sources,
+                    SelfExtract = binder.SelfExtractable,
+                    TextCompatibilityMode = binder.TextCompatibilityMode,
+                    SignMode = binder.SignType,
+                    UseNewFeatures = binder.UseNewFeatures,
+                    UseOldPackets = binder.UseOldPackets
+                };
+                string compared = binder.TAR ? sources.OrderBy(File.GetLastWriteTimeUtc).Last() : file;
+                var row = new FileConstruct
+                {
+                    Source = construct.Source,
+                    Destination = construct.Destination,
+                    Signer = StepRun.KeyIds(signers)
+                };
+                run.File(row, () =>
+                {
+                    StepFiles.CheckOverwrite(binder, compared, construct.Destination);
+                    new OpenPgpClient().Sign(construct);
+                });
+            }
+            run.Finish(args.Context, binder.ResultDataset, StepRun.As(CryptographyErrors.CryptographyFailed));
         }
 
     }

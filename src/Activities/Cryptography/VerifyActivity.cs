@@ -1,5 +1,10 @@
+using System.Linq;
 using AutoMate.Plugins.Cryptography.Actions;
 using AutoMate.Plugins.Cryptography.Binders.Cryptography;
+using AutoMate.Plugins.Cryptography.Client;
+using AutoMate.Plugins.Cryptography.Constructs;
+using AutoMate.Plugins.Cryptography.Data;
+using AutoMate.Plugins.Cryptography.Helpers;
 using AutoMate.Resources.Plugins.Cryptography;
 
 namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
@@ -39,6 +44,47 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
             // The dataset clause appears only when a result dataset name is given.
             if (!string.IsNullOrEmpty(binder.ResultDataset))
                 args.Builder.AppendFormat(R.ActivitySDCryptographyVerifyDataset, binder.ResultDataset);
+        }
+
+        /// <summary>
+        /// Verifies each source, against the signature file when it is detached, writing its data
+        /// out only when a destination is given; each gives a verify row.
+        /// </summary>
+        public override void Execute(ExecuteArgs args)
+        {
+            var binder = args.Binder as VerifyBinder;
+            string source = binder.RSource;
+            StepFiles.CheckKeyRings(binder.RPublicKeyRing, binder.RSecretKeyRing);
+            string signatureFile = binder.SignType == SignType.Detached ? binder.RSignatureFile : null;
+            var sources = StepFiles.Sources(source, StepFiles.Filter(binder));
+            var signers = binder.SignersCollection.Cast<LegacyKey>().ToList();
+
+            var run = new StepRun();
+            foreach (var file in sources)
+            {
+                var construct = new VerifyConstruct
+                {
+                    Source = file,
+                    Destination = string.IsNullOrWhiteSpace(binder.Destination) ? null
+                        : StepFiles.Destination(file, binder.Destination, sources.Count, null, binder.RemoveExtension),
+                    SignatureFile = signatureFile,
+                    PublicKeyRing = binder.PublicKeyRing,
+                    SecretKeyRing = binder.SecretKeyRing,
+                    Signers = signers,
+                    UseNewFeatures = binder.UseNewFeatures,
+                    UseOldPackets = binder.UseOldPackets,
+                    AutoVerify = binder.AutoVerify,
+                    SignMode = binder.SignType,
+                    ExtractTar = binder.ExtractTARArchive
+                };
+                run.Verify(construct.Source, construct.Destination, () =>
+                {
+                    if (construct.Destination != null)
+                        StepFiles.CheckOverwrite(binder, construct.Source, construct.Destination);
+                    return new OpenPgpClient().Verify(construct);
+                });
+            }
+            run.Finish(args.Context, binder.ResultDataset, StepRun.As(CryptographyErrors.CryptographyFailed));
         }
 
     }
