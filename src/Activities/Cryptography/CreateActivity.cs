@@ -1,5 +1,7 @@
+using System.Security.Cryptography;
 using AutoMate.Plugins.Cryptography.Actions;
 using AutoMate.Plugins.Cryptography.Binders.Cryptography;
+using AutoMate.Plugins.Cryptography.Helpers;
 using AutoMate.Resources.Plugins.Cryptography;
 
 namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
@@ -38,6 +40,24 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
 
             // Placeholders are filled in the order name, level, key size.
             args.Builder.AppendFormat(R.ActivitySDCryptographyCreate, binder.KeyContainerName, binder.KeyContainerLevel, iKeySize);
+        }
+
+        /// <summary>
+        /// Creates the container with a new key of the key size and keeps the key in it; a
+        /// container of that name already at the level is not replaced.
+        /// </summary>
+        public override void Execute(ExecuteArgs args)
+        {
+            var binder = args.Binder as CreateBinder;
+            var name = binder.RKeyContainerName;
+
+            if (KeyContainers.Exists(name, binder.KeyContainerLevel))
+                throw new ActivityException(CryptographyErrors.KeyContainerAlreadyExist, R.ErrorKeyContainerAlreadyExist);
+
+            // Persisting stores the new key in the container.
+            var rsa = new RSACryptoServiceProvider(binder.RKeySize, KeyContainers.Parameters(name, binder.KeyContainerLevel));
+            rsa.PersistKeyInCsp = true;
+            rsa.Clear();
         }
 
     }

@@ -1,5 +1,6 @@
 using AutoMate.Plugins.Cryptography.Actions;
 using AutoMate.Plugins.Cryptography.Binders.Cryptography;
+using AutoMate.Plugins.Cryptography.Helpers;
 using AutoMate.Resources.Plugins.Cryptography;
 
 namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
@@ -32,6 +33,19 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
 
             // Only the name and level are shown, in that order.
             args.Builder.AppendFormat(R.ActivitySDCryptographyDelete, binder.KeyContainerName, binder.KeyContainerLevel);
+        }
+
+        /// <summary>
+        /// Removes the container and its key.
+        /// </summary>
+        public override void Execute(ExecuteArgs args)
+        {
+            var binder = args.Binder as DeleteBinder;
+
+            var rsa = KeyContainers.Open(binder.RKeyContainerName, binder.KeyContainerLevel, false);
+            // A key no longer persisted is removed from its container when the provider is cleared.
+            rsa.PersistKeyInCsp = false;
+            rsa.Clear();
         }
 
     }
