@@ -166,7 +166,7 @@ namespace AutoMate.Plugins.Cryptography.Tests
 
         /// <summary>
         /// Steps on the plain files that can't run: input that is not OpenPGP, absent key files,
-        /// an absent key container.
+        /// an absent key container, a key type without its key rings (a missing parameter).
         /// </summary>
         [Theory]
         [InlineData("decrypt", "", CryptographyErrors.InvalidData)]
@@ -174,6 +174,8 @@ namespace AutoMate.Plugins.Cryptography.Tests
         [InlineData("decrypt", "ENCRYPTTYPE=\"key\" DECRYPTUSING=\"keyfile\" PRIKEYFILE=\"{dir}/none.xml\"", CryptographyErrors.PrivateKeyFileNotExist)]
         [InlineData("encrypt", "ENCRYPTTYPE=\"key\" KEYCONTAINERNAME=\"no-such-container\"", CryptographyErrors.KeyContainerNotExist)]
         [InlineData("decrypt", "ENCRYPTTYPE=\"key\" KEYCONTAINERNAME=\"no-such-container\"", CryptographyErrors.KeyContainerNotExist)]
+        [InlineData("encrypt", "ENCRYPTTYPE=\"openpgpkey\" EMAIL=\"bob@example.com\"", (CryptographyErrors)1001)]
+        [InlineData("decrypt", "ENCRYPTTYPE=\"pgpkey\" EMAIL=\"bob@example.com\"", (CryptographyErrors)1001)]
         public void StepsThatCannotRunRaiseTheirCodes(string activity, string attributes, CryptographyErrors code)
         {
             AssertCode(code, () => Step(activity, "INPUTFILE=\"{dir}/in/*\" OUTPUTFILE=\"{dir}/out/\" " + attributes));

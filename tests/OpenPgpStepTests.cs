@@ -90,7 +90,7 @@ namespace AutoMate.Plugins.Cryptography.Tests
         {
             Files("a.txt");
             var row = Rows(Run<SignBinder>(new SignActivity(),
-                "INPUTFILE=\"~/in/a.txt\" OUTPUTFILE=\"~/a.sig\" SIGNTYPE=\"" + signType + "\" ARMOR=\"" + armor + "\" RESULTDATASET=\"r\"", Alice)).Single();
+                "INPUTFILE=\"~/in/*.txt\" TAR=\"yes\" OUTPUTFILE=\"~/a.sig\" SIGNTYPE=\"" + signType + "\" ARMOR=\"" + armor + "\" RESULTDATASET=\"r\"", Alice)).Single();
             Assert.Equal(new[] { "True", "alice@example.com" }, new[] { row["Result"], row["Signer"] });
             var signature = Path.Combine(dir, "a.sig");
             Assert.Contains("Good signature from \"Alice", signType == "detached" ? Gpg("--verify", signature, In("a.txt")) : Gpg("--verify", signature));

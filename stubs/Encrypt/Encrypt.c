@@ -189,7 +189,14 @@ static int session_open(session *s, const char *pass, const char *pubkey, const 
         close(fd);
     }
     for (i = 0; i < 2; i++) {
-        if (rings[i][0] && gpg(s, "--import", "--", rings[i], (char *)NULL)) {
+        char ring[4096], *c;
+
+        /* older steps join the ring folder and file with a backslash */
+        snprintf(ring, sizeof ring, "%s", rings[i]);
+        for (c = ring; *c; c++)
+            if (*c == '\\')
+                *c = '/';
+        if (ring[0] && gpg(s, "--import", "--", ring, (char *)NULL)) {
             session_close(s);
             return 1;
         }

@@ -65,7 +65,7 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
             List<LegacyKey> recipients = binder.EncryptionType == LegacyEncryptType.OpenPgpKey
                 ? binder.RecipientsCollection.Cast<LegacyKey>().ToList() : new List<LegacyKey>();
             if (binder.EncryptionType == LegacyEncryptType.OpenPgpKey || binder.EncryptionType == LegacyEncryptType.PgpKey)
-                StepFiles.CheckKeyRings(binder.PublicKeyRing, binder.SecretKeyRing);
+                StepFiles.CheckKeyRings(binder.RPublicKeyRing, binder.RSecretKeyRing);
 
             // The key type's key is opened once for all sources; the key file is read per source.
             RSA key = null;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using AutoMate.Common.Attributes;
 using AutoMate.Common.ExtensionMethods;
@@ -47,7 +48,8 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
             StepFiles.CheckKeyRings(binder.RPublicKeyRing, binder.RSecretKeyRing);
             var sources = StepFiles.Sources(source, StepFiles.Filter(binder));
             var recipients = binder.RecipientsCollection.Cast<LegacyKey>().ToList();
-            var signers = binder.SignersCollection.Cast<LegacyKey>().ToList();
+            // With AutoVerify the listed signers are not part of the step.
+            var signers = binder.AutoVerify ? new List<LegacyKey>() : binder.SignersCollection.Cast<LegacyKey>().ToList();
 
             // Each source is decrypted and checked on its own and gives the verify row the client
             // fills in.

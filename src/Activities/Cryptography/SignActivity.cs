@@ -59,15 +59,17 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
             StepFiles.CheckKeyRings(binder.RPublicKeyRing, binder.RSecretKeyRing);
             var sources = StepFiles.Sources(source, StepFiles.Filter(binder));
             var signers = binder.SignersCollection.Cast<LegacyKey>().ToList();
+            // The client archives only a non-detached signature; the other kinds sign each source.
+            bool tar = binder.TAR && binder.SignType == SignType.NonDetached;
 
             // An archive is compared with its newest source.
             var run = new StepRun();
-            foreach (var file in binder.TAR ? new List<string> { source } : sources)
+            foreach (var file in tar ? new List<string> { source } : sources)
             {
                 var construct = new SignConstruct
                 {
                     Source = file,
-                    Destination = binder.TAR ? destination
+                    Destination = tar ? destination
                         : StepFiles.Destination(file, destination, sources.Count, binder.AppendExtension, null),
                     Armor = binder.Armor,
                     Compress = binder.CompressionAlgorithm != CompressionAlgo.None,
@@ -76,7 +78,7 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
                     PublicKeyRing = binder.PublicKeyRing,
                     SecretKeyRing = binder.SecretKeyRing,
                     Signers = signers,
-                    TARArchive = binder.TAR,
+                    TARArchive = tar,
                     SourceFiles = sources,
                     SelfExtract = binder.SelfExtractable,
                     TextCompatibilityMode = binder.TextCompatibilityMode,
@@ -84,7 +86,7 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
                     UseNewFeatures = binder.UseNewFeatures,
                     UseOldPackets = binder.UseOldPackets
                 };
-                string compared = binder.TAR ? sources.OrderBy(File.GetLastWriteTimeUtc).Last() : file;
+                string compared = tar ? sources.OrderBy(File.GetLastWriteTimeUtc).Last() : file;
                 var row = new FileConstruct
                 {
                     Source = construct.Source,

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using AutoMate.Plugins.Cryptography.Actions;
 using AutoMate.Plugins.Cryptography.Binders.Cryptography;
@@ -57,7 +58,8 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
             StepFiles.CheckKeyRings(binder.RPublicKeyRing, binder.RSecretKeyRing);
             string signatureFile = binder.SignType == SignType.Detached ? binder.RSignatureFile : null;
             var sources = StepFiles.Sources(source, StepFiles.Filter(binder));
-            var signers = binder.SignersCollection.Cast<LegacyKey>().ToList();
+            // With AutoVerify the listed signers are not part of the step.
+            var signers = binder.AutoVerify ? new List<LegacyKey>() : binder.SignersCollection.Cast<LegacyKey>().ToList();
 
             var run = new StepRun();
             foreach (var file in sources)
@@ -75,7 +77,7 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
                     UseOldPackets = binder.UseOldPackets,
                     AutoVerify = binder.AutoVerify,
                     SignMode = binder.SignType,
-                    ExtractTar = binder.ExtractTARArchive
+                    ExtractTar = binder.ExtractTARArchive && !string.IsNullOrWhiteSpace(binder.Destination)
                 };
                 run.Verify(construct.Source, construct.Destination, () =>
                 {
