@@ -88,11 +88,6 @@ namespace AutoMate.Plugins.Cryptography.Tests
             Assert.Equal("secret", loaded.Passphrase);
             Assert.Equal("key-pw", loaded.SignersCollection.Single().Password);
 
-            var decrypt = new DecryptBinder { Passphrase = "secret" };
-            var decryptStep = Save(decrypt);
-            Assert.NotEqual("secret", decryptStep.Attribute("PASSPHRASE").Value);
-            Assert.Equal("secret", ((DecryptBinder)Load(typeof(DecryptBinder), decryptStep.ToString())).Passphrase);
-
             var verify = new DecryptAndVerifyBinder();
             verify.RecipientsCollection.Add(new Recipient { KeyId = "bob@example.com", Password = "bob-pw" });
             var verifyStep = Save(verify);

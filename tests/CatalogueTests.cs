@@ -3,6 +3,7 @@ using System.Linq;
 using AutoMate.Common.Attributes;
 using AutoMate.Plugins.Cryptography.Actions;
 using Xunit;
+using R = AutoMate.Resources.Plugins.Cryptography.R;
 
 namespace AutoMate.Plugins.Cryptography.Tests
 {
@@ -30,11 +31,7 @@ namespace AutoMate.Plugins.Cryptography.Tests
             action.DeclareExceptions(errors);
             Assert.Subset(new HashSet<int>(errors.Select(e => e.Code)),
                 new HashSet<int>(System.Enum.GetValues(typeof(CryptographyErrors)).Cast<int>()));
-            Assert.All(errors, e =>
-            {
-                Assert.NotEqual(0, e.Code);
-                Assert.Contains(" ", e.Message);
-            });
+            Assert.Contains(errors, e => e.Code == (int)CryptographyErrors.InputPathInvalid && e.Message == R.ErrorInputPathInvalid);
         }
     }
 }

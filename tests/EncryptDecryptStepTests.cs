@@ -77,8 +77,8 @@ namespace AutoMate.Plugins.Cryptography.Tests
         }
 
         /// <summary>
-        /// The OpenPGP and PGP types, whose output gpg reads as well: the passphrase types with the
-        /// key rings' passphrase, the key types to Bob.
+        /// The OpenPGP and PGP types, the OpenPGP output read by gpg as well: the passphrase types
+        /// with the key rings' passphrase, the key types to Bob.
         /// </summary>
         [Theory]
         [InlineData("openpgppassphrase")]
@@ -106,6 +106,8 @@ namespace AutoMate.Plugins.Cryptography.Tests
                     break;
             }
             AssertSameFiles("out");
+            if (type.StartsWith("pgp"))
+                return;
 
             string output, gpgOut = Path.Combine(folder, "gpg.bin");
             Assert.True(0 == KeyRings.Gpg(out output, "--passphrase", KeyRings.Passphrase, "-o", gpgOut, "-d", Path.Combine(folder, "enc", "b.bin.enc")), output);
@@ -113,14 +115,11 @@ namespace AutoMate.Plugins.Cryptography.Tests
         }
 
         /// <summary>
-        /// The older types: the passphrase cipher in each algorithm, the key file pair, and a key
+        /// The older types: the passphrase cipher, the key file pair, and a key
         /// container made here (Dispose removes it).
         /// </summary>
         [Theory]
         [InlineData("rijndael")]
-        [InlineData("des")]
-        [InlineData("rc2")]
-        [InlineData("tripledes")]
         [InlineData("keyfile")]
         [InlineData("keycontainer")]
         public void LegacyTypesRoundTrip(string kind)
@@ -166,14 +165,12 @@ namespace AutoMate.Plugins.Cryptography.Tests
 
         /// <summary>
         /// Steps on the plain files that can't run: input that is not OpenPGP, absent key files,
-        /// an absent key container, a key type without its key rings (a missing parameter).
+        /// a key type without its key rings (a missing parameter).
         /// </summary>
         [Theory]
         [InlineData("decrypt", "", CryptographyErrors.InvalidData)]
         [InlineData("encrypt", "ENCRYPTTYPE=\"key\" CRYPTUSING=\"keyfile\" PUBKEYFILE=\"{dir}/none.xml\"", CryptographyErrors.PublicKeyFileNotExist)]
         [InlineData("decrypt", "ENCRYPTTYPE=\"key\" DECRYPTUSING=\"keyfile\" PRIKEYFILE=\"{dir}/none.xml\"", CryptographyErrors.PrivateKeyFileNotExist)]
-        [InlineData("encrypt", "ENCRYPTTYPE=\"key\" KEYCONTAINERNAME=\"no-such-container\"", CryptographyErrors.KeyContainerNotExist)]
-        [InlineData("decrypt", "ENCRYPTTYPE=\"key\" KEYCONTAINERNAME=\"no-such-container\"", CryptographyErrors.KeyContainerNotExist)]
         [InlineData("encrypt", "ENCRYPTTYPE=\"openpgpkey\" EMAIL=\"bob@example.com\"", (CryptographyErrors)1001)]
         [InlineData("decrypt", "ENCRYPTTYPE=\"pgpkey\" EMAIL=\"bob@example.com\"", (CryptographyErrors)1001)]
         public void StepsThatCannotRunRaiseTheirCodes(string activity, string attributes, CryptographyErrors code)

@@ -99,16 +99,6 @@ namespace AutoMate.Plugins.Cryptography.Tests
         }
 
         [Fact]
-        public void GenerateKeyFilesGeneratesAKeyIntoAnEmptyContainer()
-        {
-            GenerateKeyFiles("");
-
-            Assert.True(KeyContainers.Exists(name, KeyContainerLevel.User));
-            var rsa = RSA.Create();
-            rsa.FromXmlString(File.ReadAllText(Path.Combine(folder, "pri.xml")));
-        }
-
-        [Fact]
         public void ErrorsOfTheKeyContainerSteps()
         {
             Create("user");

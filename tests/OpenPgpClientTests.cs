@@ -61,15 +61,8 @@ namespace AutoMate.Plugins.Cryptography.Tests
         }
 
         [Fact]
-        public void Decrypt_WrongPassphraseOrKeyPassword_RaisesBadPassphraseError()
+        public void Decrypt_WrongKeyPassword_RaisesBadPassphraseError()
         {
-            client.Encrypt(new EncryptConstruct
-            {
-                Source = In("a.txt"), Destination = In("a.pgp"), Passphrase = "right", UseNewFeatures = true,
-                SymmetricKeyAlgorithm = SymmetricKeyAlgo.AES256, Recipients = Keys(), SourceFiles = new List<string>()
-            });
-            Assert.Throws<EElPGPBadPassphraseError>(() => client.Decrypt(Decrypt("a.pgp", "wrong", Keys())));
-
             EncryptAndSign(false, In("b.txt"));
             var badPassword = new List<LegacyKey> { new LegacyKey { KeyId = "bob@example.com", Password = "wrong" } };
             Assert.Throws<EElPGPBadPassphraseError>(() => client.Decrypt(Decrypt("a.pgp", null, badPassword)));

@@ -221,15 +221,11 @@ static const char *cipher_name(int algo)
 
 int initPGPSDK(void)
 {
-    char *version[] = { "gpg", "--version", NULL };
-
-    last_error[0] = '\0';
-    return run(version) != 0;
+    return 0;
 }
 
 int shutPGPSDK(void)
 {
-    last_error[0] = '\0';
     return 0;
 }
 

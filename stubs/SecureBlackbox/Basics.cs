@@ -75,19 +75,16 @@ namespace SBPGPConstants
 
     public enum TSBPGPSignBufferingMethod
     {
-        sbmRewrite,
         sbmBufferedSigning
     }
 
     public enum TSBPGPMemoryConsumptionStrategy
     {
-        mcsMinimum,
-        mcsMaximum
+        mcsMinimum
     }
 
     public enum TSBPGPStubSource
     {
-        prgStub,
-        prgCustom
+        prgStub
     }
 }

@@ -95,11 +95,6 @@ namespace SBPGPKeys
         /// <summary>Decrypts the private key; a wrong passphrase raises EElPGPBadPassphraseError.</summary>
         internal PgpPrivateKey Unlock()
         {
-            if (this.Key.IsPrivateKeyEmpty)
-            {
-                throw new EElPGPNoSecretKeyError("The secret part of key " + this.Key.KeyId.ToString("X16") + " is missing.");
-            }
-
             try
             {
                 string passphrase = this.Passphrase ?? (this.owner == null ? null : this.owner.Passphrase);
@@ -130,7 +125,7 @@ namespace SBPGPKeys
             this.PublicKey = new TElPGPPublicKey(ring.GetPublicKeys());
         }
 
-        public TElPGPPublicKey PublicKey { get; internal set; }
+        internal TElPGPPublicKey PublicKey { get; set; }
 
         public int SubkeyCount
         {
@@ -151,7 +146,7 @@ namespace SBPGPKeys
         internal TElPGPCustomSecretKey SigningKey()
         {
             TElPGPCustomSecretKey key = new TElPGPCustomSecretKey[] { this }.Concat(this.subkeys)
-                .FirstOrDefault(k => !k.Key.IsPrivateKeyEmpty && KeyIds.Usable(k.Key.PublicKey, 0x02));
+                .FirstOrDefault(k => KeyIds.Usable(k.Key.PublicKey, 0x02));
             if (key == null)
             {
                 throw new EElPGPNoSecretKeyError("The key " + this.Key.KeyId.ToString("X16") + " has no signing key.");
@@ -172,15 +167,10 @@ namespace SBPGPKeys
             get { return this.PublicKeys.Count; }
         }
 
-        /// <summary>Loads a public and a secret ring, binary or armored, after dropping the keys held if clear is set.
-        /// A secret key's public part joins the public keys too.</summary>
+        /// <summary>Loads a public and a secret ring, binary or armored. A secret key's public part joins the
+        /// public keys too.</summary>
         public void Load(string publicKeysFile, string secretKeysFile, bool clear)
         {
-            if (clear)
-            {
-                this.Dispose();
-            }
-
             this.Read(publicKeysFile);
             if (secretKeysFile != publicKeysFile)
             {
@@ -210,19 +200,19 @@ namespace SBPGPKeys
 
         public int FindPublicKeyByEmailAddress(string address, int startIndex)
         {
-            return this.PublicKeys.FindIndex(Math.Max(startIndex, 0), k => k.HasAddress(address));
+            return this.PublicKeys.FindIndex(startIndex, k => k.HasAddress(address));
         }
 
         public int FindSecretKeyByEmailAddress(string address, int startIndex)
         {
-            return this.SecretKeys.FindIndex(Math.Max(startIndex, 0), k => k.PublicKey.HasAddress(address));
+            return this.SecretKeys.FindIndex(startIndex, k => k.PublicKey.HasAddress(address));
         }
 
         /// <summary>Finds the public key whose primary key or a subkey has the 8-byte ID; key is set to it, or to null.</summary>
         public int FindPublicKeyByID(byte[] keyID, ref TElPGPCustomPublicKey key, int startIndex)
         {
             long id = KeyIds.ToLong(keyID);
-            int index = this.PublicKeys.FindIndex(Math.Max(startIndex, 0), k => k.Find(id) != null);
+            int index = this.PublicKeys.FindIndex(startIndex, k => k.Find(id) != null);
             key = index < 0 ? null : this.PublicKeys[index];
             return index;
         }
@@ -245,11 +235,6 @@ namespace SBPGPKeys
 
         private void Read(string path)
         {
-            if (string.IsNullOrEmpty(path))
-            {
-                return;
-            }
-
             using (Stream file = File.OpenRead(path))
             {
                 PgpObjectFactory factory = new PgpObjectFactory(PgpUtilities.GetDecoderStream(file));
@@ -295,7 +280,7 @@ namespace SBPGPKeys
 
         internal static long ToLong(byte[] bytes)
         {
-            return (bytes ?? new byte[0]).Aggregate(0L, (id, b) => (id << 8) | b);
+            return bytes.Aggregate(0L, (id, b) => (id << 8) | b);
         }
 
         /// <summary>True when the key is neither revoked nor expired and its key flags allow the usage (0x02 sign,

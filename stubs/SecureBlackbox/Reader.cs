@@ -265,22 +265,14 @@ namespace SBPGP
             bool text = (literal.Format == PgpLiteralData.Text || literal.Format == PgpLiteralData.Utf8) && Environment.NewLine == "\n";
             if (this.OnCreateOutputStream != null)
             {
-                bool free = true;
                 Func<string, DateTime, Stream> open = (name, time) =>
                 {
                     Stream stream = null;
-                    free = true;
+                    bool free = true;
                     this.OnCreateOutputStream(this, name, time, ref stream, ref free);
-                    return stream ?? Stream.Null;
+                    return stream;
                 };
-                Action<Stream> done = stream =>
-                {
-                    stream.Flush();
-                    if (free)
-                    {
-                        stream.Close();
-                    }
-                };
+                Action<Stream> done = stream => stream.Close();
                 byte[] first = Tar.ReadBlock(data);
                 if (first != null && Tar.IsHeader(first))
                 {

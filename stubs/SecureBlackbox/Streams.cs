@@ -19,14 +19,6 @@ namespace SBPGPStreams
 
         internal static void WriteEntry(Stream tar, string name, Stream data, DateTime time)
         {
-            if (!data.CanSeek)
-            {
-                MemoryStream copy = new MemoryStream();
-                data.CopyTo(copy);
-                copy.Position = 0;
-                data = copy;
-            }
-
             byte[] nameBytes = Encoding.UTF8.GetBytes(name);
             if (nameBytes.Length > 100)
             {
@@ -54,7 +46,7 @@ namespace SBPGPStreams
             return block.Length == 512 && Encoding.ASCII.GetString(block, 257, 5) == "ustar" && Octal(block, 148, 8) == Checksum(block);
         }
 
-        /// <summary>Extracts each regular file, first header given: open gives the stream for a name (null skips it),
+        /// <summary>Extracts each regular file, first header given: open gives the stream for a name,
         /// done is called after the entry is written.</summary>
         internal static void Extract(byte[] header, Stream input, Func<string, DateTime, Stream> open, Action<Stream> done)
         {

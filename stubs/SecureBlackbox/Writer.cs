@@ -26,11 +26,7 @@ namespace SBPGP
         public TElPGPWriter()
         {
             this.ArmorHeaders = new TElStringList();
-            this.ArmorBoundary = "PGP MESSAGE";
             this.Passphrases = new TElStringList();
-            this.CompressionAlgorithm = 1;
-            this.SymmetricKeyAlgorithm = 9;
-            this.UseNewFeatures = true;
         }
 
         public bool Armor { get; set; }
@@ -77,8 +73,6 @@ namespace SBPGP
 
         public bool TextCompatibilityMode { get; set; }
 
-        public TSBPGPMemoryConsumptionStrategy MemoryConsumptionStrategy { get; set; }
-
         public TSBPGPStubSource StubSource { get; set; }
 
         /// <summary>The self-extractor program that the message is appended to.</summary>
@@ -92,7 +86,7 @@ namespace SBPGP
 
         private DateTime Stamp
         {
-            get { return this.Timestamp == default(DateTime) ? DateTime.UtcNow : this.Timestamp.ToUniversalTime(); }
+            get { return this.Timestamp.ToUniversalTime(); }
         }
 
         private HashAlgorithmTag Hash
@@ -219,7 +213,6 @@ namespace SBPGP
 
         private void Run(string sourceFile, string destinationFile, bool encrypt, bool sign)
         {
-            this.CheckStub();
             using (FileStream input = File.OpenRead(sourceFile))
             using (FileStream output = File.Create(destinationFile))
             {
@@ -233,7 +226,6 @@ namespace SBPGP
         {
             try
             {
-                this.CheckStub();
                 string temp = Path.GetTempFileName();
                 using (FileStream tar = new FileStream(temp, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 65536, FileOptions.DeleteOnClose))
                 {
@@ -272,7 +264,7 @@ namespace SBPGP
                 messageStart = destination.Position;
             }
 
-            Stream outer = this.Armor && !this.SFXEnabled ? this.MakeArmor(destination) : destination;
+            Stream outer = this.Armor ? this.MakeArmor(destination) : destination;
             Stream stream = encryptor == null ? outer : encryptor.Open(outer, new byte[65536]);
             PgpCompressedDataGenerator compressor = null;
             if (this.Compress)
@@ -310,14 +302,6 @@ namespace SBPGP
             }
         }
 
-        private void CheckStub()
-        {
-            if (this.SFXEnabled && !File.Exists(this.StubName))
-            {
-                throw new FileNotFoundException("The self-extractor stub was not found: " + this.StubName, this.StubName);
-            }
-        }
-
         private BcpgOutputStream Packets(Stream stream)
         {
             return new BcpgOutputStream(stream, !this.UseOldPackets);
@@ -344,7 +328,7 @@ namespace SBPGP
         private List<PgpSignatureGenerator> Signers(bool text)
         {
             List<PgpSignatureGenerator> signers = new List<PgpSignatureGenerator>();
-            foreach (TElPGPSecretKey secret in this.SigningKeys == null ? new List<TElPGPSecretKey>() : this.SigningKeys.SecretKeys)
+            foreach (TElPGPSecretKey secret in this.SigningKeys.SecretKeys)
             {
                 TElPGPCustomSecretKey key = secret.SigningKey();
                 PgpSignatureGenerator signer = new PgpSignatureGenerator(key.Key.PublicKey.Algorithm, this.Hash);
@@ -369,18 +353,12 @@ namespace SBPGP
 
         private PgpEncryptedDataGenerator Encryptor()
         {
-            int id = this.SymmetricKeyAlgorithm;
-            if (id < 1 || id > 13 || id == 5 || id == 6)
-            {
-                throw new EElPGPError("Unsupported symmetric algorithm " + id + ".");
-            }
-
-            SymmetricKeyAlgorithmTag algorithm = (SymmetricKeyAlgorithmTag)id;
+            SymmetricKeyAlgorithmTag algorithm = (SymmetricKeyAlgorithmTag)this.SymmetricKeyAlgorithm;
             PgpEncryptedDataGenerator encryptor = this.UseNewFeatures
                 ? new PgpEncryptedDataGenerator(algorithm, true, Random)
                 : new PgpEncryptedDataGenerator(algorithm, Random, this.UseOldPackets);
             int methods = 0;
-            if (this.EncryptionType != TSBPGPEncryptionType.etPassphrase && this.EncryptingKeys != null)
+            if (this.EncryptionType != TSBPGPEncryptionType.etPassphrase)
             {
                 foreach (TElPGPPublicKey key in this.EncryptingKeys.PublicKeys)
                 {

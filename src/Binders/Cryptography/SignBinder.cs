@@ -340,7 +340,9 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 				if (!string.IsNullOrEmpty(signer.KeyId))
 				{
 					if (!string.IsNullOrEmpty(signer.Password))
+					{
 						signer.Password = context.Decrypt(signer.Password);
+					}
 					SignersCollection.Add(signer);
 				}
 			}
@@ -366,19 +368,22 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 			p.Set(PSource, Source);
 			p.Set(PDestination, Destination);
 			if (!string.IsNullOrWhiteSpace(ResultDataset))
+			{
 				p.Set(PResultDataset, ResultDataset);
+			}
 			p.Set(PPublicKeyRing, PublicKeyRing);
 			p.Set(PSecretKeyRing, SecretKeyRing);
 
-			// Passwords are stored only through context.Encrypt, on the live signer object as the
-			// other binders do.
+			// Passwords are stored only through context.Encrypt, on the live signer object.
 			p.RemoveObjects();
 			foreach (var signer in SignersCollection)
 			{
 				if (!string.IsNullOrEmpty(signer.KeyId))
 				{
 					if (!string.IsNullOrEmpty(signer.Password))
+					{
 						signer.Password = context.Encrypt(signer.Password);
+					}
 					p.AddObject(signer);
 				}
 			}
@@ -396,7 +401,9 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 			p.Set(PTAR, TAR);
 			p.Set(PSelfExtractable, SelfExtractable);
 			if (!string.IsNullOrWhiteSpace(AppendExtension))
+			{
 				p.Set(PAppendExtension, AppendExtension);
+			}
 		}
 		#endregion
 	}

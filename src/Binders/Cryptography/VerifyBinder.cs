@@ -314,7 +314,9 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 			p.Set(PSource, Source);
 			p.Set(PDestination, Destination);
 			if (!string.IsNullOrWhiteSpace(ResultDataset))
+			{
 				p.Set(PResultDataset, ResultDataset);
+			}
 			p.Set(PPublicKeyRing, PublicKeyRing);
 			p.Set(PSecretKeyRing, SecretKeyRing);
 			p.Set(PSignatureFile, SignatureFile);
@@ -325,16 +327,20 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 			p.Set(PUseNewFeatures, UseNewFeatures, true);
 			p.Set(PUseOldPackets, UseOldPackets);
 			if (!string.IsNullOrWhiteSpace(RemoveExtension))
+			{
 				p.Set(PRemoveExtension, RemoveExtension);
+			}
 
-			// Signers are stored only when AutoVerify is off, as in the decrypt-and-verify step.
+			// Signers are stored only when AutoVerify is off.
 			p.RemoveObjects();
 			if (!AutoVerify)
 			{
 				foreach (var signer in SignersCollection)
 				{
 					if (!string.IsNullOrEmpty(signer.KeyId))
+					{
 						p.AddObject(signer);
+					}
 				}
 			}
 		}
