@@ -96,6 +96,18 @@ namespace AutoMate.Plugins.Cryptography.Tests
         }
 
         [Theory]
+        [InlineData(typeof(EncryptAndSignBinder), "<s><Signer KeyId='alice@example.com' Password='{0}' /></s>")]
+        [InlineData(typeof(DecryptAndVerifyBinder), "<s><Recipient KeyId='bob@example.com' Password='{0}' /></s>")]
+        [InlineData(typeof(DecryptBinder), "<s ENCRYPTTYPE='openpgpkey'><Recipient KeyId='bob@example.com' Password='{0}' /></s>")]
+        [InlineData(typeof(SignBinder), "<s><Signer KeyId='alice@example.com' Password='{0}' /></s>")]
+        public void SavingTwiceStoresTheKeyPasswordOnce(Type binderType, string xml)
+        {
+            var binder = Load(binderType, string.Format(xml, Context.Encrypt("key-pw")));
+            Save(binder);
+            Assert.Equal("key-pw", Context.Decrypt(Save(binder).Elements().Single().Attribute("Password").Value));
+        }
+
+        [Theory]
         [InlineData(typeof(EncryptBinder))]
         [InlineData(typeof(DecryptBinder))]
         public void OlderStepLoadsAndSavesInTheCurrentForm(Type binderType)

@@ -287,14 +287,14 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
                 {
                     if (!string.IsNullOrEmpty(recipient.KeyId))
                     {
+                        Recipient saved = recipient;
                         if (!string.IsNullOrEmpty(recipient.Password))
                         {
-                            // This overwrites the recipient's Password in the live collection with
-                            // its encrypted form, so after Save the in-memory recipient holds
-                            // ciphertext until the next Load.
-                            recipient.Password = context.Encrypt(recipient.Password);
+                            // A copy holds the encrypted password, so the live recipient keeps its plain
+                            // password and a second Save does not encrypt it again.
+                            saved = new Recipient { KeyId = recipient.KeyId, Password = context.Encrypt(recipient.Password) };
                         }
-                        p.AddObject(recipient);
+                        p.AddObject(saved);
                     }
                 }
             }

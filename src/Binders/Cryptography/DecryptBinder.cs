@@ -486,13 +486,14 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 						{
 							if (!string.IsNullOrEmpty(recipient.KeyId))
 							{
+								Recipient saved = recipient;
 								if (!string.IsNullOrEmpty(recipient.Password))
 								{
-									// Encrypts the password on the live recipient object, so the
-									// collection keeps the encrypted text after Save.
-									recipient.Password = context.Encrypt(recipient.Password);
+									// A copy holds the encrypted password, so the live recipient keeps its plain
+									// password and a second Save does not encrypt it again.
+									saved = new Recipient { KeyId = recipient.KeyId, Password = context.Encrypt(recipient.Password) };
 								}
-								p.AddObject(recipient);
+								p.AddObject(saved);
 							}
 						}
 					}

@@ -401,12 +401,16 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 			ProtectionLevel = p.GetEnum<ProtectionLevel>(PProtectionLevel, ProtectionLevel.Normal);
 			CompressionAlgorithm = p.GetEnum<CompressionAlgo>(PCompressionAlgorithm, CompressionAlgo.None);
 			// Passphrase use is inferred from the key being present, not stored as its own flag.
-			// When the key is absent, UsePassphrase and Passphrase keep whatever values they held
-			// before.
+			// When the key is absent, UsePassphrase is cleared and Passphrase keeps whatever value
+			// it held before.
 			if (p.Has(PPassphrase))
 			{
 				UsePassphrase = true;
 				Passphrase = context.Decrypt(p.GetString(PPassphrase));
+			}
+			else
+			{
+				UsePassphrase = false;
 			}
 
 			// Both collections are cleared first so that loading twice does not append duplicates.
@@ -493,14 +497,14 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 				{
 					if (!string.IsNullOrEmpty(signer.KeyId))
 					{
+						Signer saved = signer;
 						if (!string.IsNullOrEmpty(signer.Password))
 						{
-							// Encrypts the password on the live signer object, so after Save the
-							// collection holds the encrypted text until the next Load. Saving
-							// twice without a reload encrypts it again.
-							signer.Password = context.Encrypt(signer.Password);
+							// A copy holds the encrypted password, so the live signer keeps its plain
+							// password and a second Save does not encrypt it again.
+							saved = new Signer { KeyId = signer.KeyId, Password = context.Encrypt(signer.Password) };
 						}
-						p.AddObject(signer);
+						p.AddObject(saved);
 					}
 				}
 			}

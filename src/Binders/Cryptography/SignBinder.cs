@@ -374,17 +374,18 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
 			p.Set(PPublicKeyRing, PublicKeyRing);
 			p.Set(PSecretKeyRing, SecretKeyRing);
 
-			// Passwords are stored only through context.Encrypt, on the live signer object.
+			// Passwords are stored only through context.Encrypt, on a copy of the signer.
 			p.RemoveObjects();
 			foreach (var signer in SignersCollection)
 			{
 				if (!string.IsNullOrEmpty(signer.KeyId))
 				{
+					Signer saved = signer;
 					if (!string.IsNullOrEmpty(signer.Password))
 					{
-						signer.Password = context.Encrypt(signer.Password);
+						saved = new Signer { KeyId = signer.KeyId, Password = context.Encrypt(signer.Password) };
 					}
-					p.AddObject(signer);
+					p.AddObject(saved);
 				}
 			}
 
