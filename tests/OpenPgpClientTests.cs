@@ -112,6 +112,26 @@ namespace AutoMate.Plugins.Cryptography.Tests
             Assert.False(File.Exists(Path.Combine(dir, "evil.txt")));
         }
 
+        [Fact]
+        public void TarWriters_SourceThatCannotOpen_LeaveTheOpenedSourcesFree()
+        {
+            var sources = new List<string> { In("a.txt"), In("missing.txt") };
+            Assert.Throws<FileNotFoundException>(() => EncryptAndSign(true, sources.ToArray()));
+            File.AppendAllText(In("a.txt"), "");
+            Assert.Throws<FileNotFoundException>(() => client.Sign(new SignConstruct
+            {
+                Source = In("a.txt"), Destination = In("a.sig"), SignMode = SignType.NonDetached, TARArchive = true,
+                SourceFiles = sources, Signers = Keys()
+            }));
+            File.AppendAllText(In("a.txt"), "");
+            Assert.Throws<FileNotFoundException>(() => client.Encrypt(new EncryptConstruct
+            {
+                Source = In("a.txt"), Destination = In("a.pgp"), Passphrase = "pw", TARArchive = true,
+                SourceFiles = sources, Recipients = Keys()
+            }));
+            File.AppendAllText(In("a.txt"), "");
+        }
+
         private void EncryptAndSign(bool tar, params string[] sources)
         {
             client.EncryptAndSign(new EncryptAndSignConstruct

@@ -435,21 +435,32 @@ namespace AutoMate.Plugins.Cryptography.Client
                         // Load the destination stream
                         using (FileStream destination = new FileStream(construct.Destination, FileMode.Create))
                         {
-                            // Iterate the source files
-                            for (int i = 0; i < construct.SourceFiles.Count; i++)
+                            try
                             {
-                                // Get the file
-                                string file = construct.SourceFiles[i];
+                                // Iterate the source files
+                                for (int i = 0; i < construct.SourceFiles.Count; i++)
+                                {
+                                    // Get the file
+                                    string file = construct.SourceFiles[i];
 
-                                // Load the source stream
-                                sourceStreams.Add(new FileStream(file, FileMode.Open));
+                                    // Load the source stream
+                                    sourceStreams.Add(new FileStream(file, FileMode.Open));
 
-                                // Add the source file
-                                sourceFiles.Add(Path.GetFileName(file));
+                                    // Add the source file
+                                    sourceFiles.Add(Path.GetFileName(file));
+                                }
+
+                                // Encrypt and sign the files
+                                pgpWriter.EncryptAndSignFiles(sourceFiles, sourceStreams, Path.GetFileName(construct.Destination), destination);
                             }
-
-                            // Encrypt and sign the files
-                            pgpWriter.EncryptAndSignFiles(sourceFiles, sourceStreams, Path.GetFileName(construct.Destination), destination);
+                            finally
+                            {
+                                // Close the source streams, also when an open or the writer fails
+                                foreach (FileStream source in sourceStreams)
+                                {
+                                    source.Dispose();
+                                }
+                            }
                         }
                     }
                 }
@@ -612,21 +623,32 @@ namespace AutoMate.Plugins.Cryptography.Client
                             // Load the destination stream
                             using (FileStream destination = new FileStream(construct.Destination, FileMode.Create))
                             {
-                                // Iterate the source files
-                                for (int i = 0; i < construct.SourceFiles.Count; i++)
+                                try
                                 {
-                                    // Get the file
-                                    string file = construct.SourceFiles[i];
+                                    // Iterate the source files
+                                    for (int i = 0; i < construct.SourceFiles.Count; i++)
+                                    {
+                                        // Get the file
+                                        string file = construct.SourceFiles[i];
 
-                                    // Load the source stream
-                                    sourceStreams.Add(new FileStream(file, FileMode.Open));
+                                        // Load the source stream
+                                        sourceStreams.Add(new FileStream(file, FileMode.Open));
 
-                                    // Add the source file
-                                    sourceFiles.Add(Path.GetFileName(file));
+                                        // Add the source file
+                                        sourceFiles.Add(Path.GetFileName(file));
+                                    }
+
+                                    // Create the signed output
+                                    pgpWriter.SignFiles(sourceFiles, sourceStreams, Path.GetFileName(construct.Destination), destination);
                                 }
-
-                                // Create the signed output
-                                pgpWriter.SignFiles(sourceFiles, sourceStreams, Path.GetFileName(construct.Destination), destination);
+                                finally
+                                {
+                                    // Close the source streams, also when an open or the writer fails
+                                    foreach (FileStream source in sourceStreams)
+                                    {
+                                        source.Dispose();
+                                    }
+                                }
                             }
                         }
                     }
@@ -993,21 +1015,32 @@ namespace AutoMate.Plugins.Cryptography.Client
                         // Load the destination stream
                         using (FileStream destination = new FileStream(construct.Destination, FileMode.Create))
                         {
-                            // Iterate the source files
-                            for (int i = 0; i < construct.SourceFiles.Count; i++)
+                            try
                             {
-                                // Get the file
-                                string file = construct.SourceFiles[i];
+                                // Iterate the source files
+                                for (int i = 0; i < construct.SourceFiles.Count; i++)
+                                {
+                                    // Get the file
+                                    string file = construct.SourceFiles[i];
 
-                                // Load the source stream
-                                sourceStreams.Add(new FileStream(file, FileMode.Open));
+                                    // Load the source stream
+                                    sourceStreams.Add(new FileStream(file, FileMode.Open));
 
-                                // Add the source file
-                                sourceFiles.Add(Path.GetFileName(file));
+                                    // Add the source file
+                                    sourceFiles.Add(Path.GetFileName(file));
+                                }
+
+                                // Encrypt the files
+                                pgpWriter.EncryptFiles(sourceFiles, sourceStreams, Path.GetFileName(construct.Destination), destination);
                             }
-
-                            // Encrypt the files
-                            pgpWriter.EncryptFiles(sourceFiles, sourceStreams, Path.GetFileName(construct.Destination), destination);
+                            finally
+                            {
+                                // Close the source streams, also when an open or the writer fails
+                                foreach (FileStream source in sourceStreams)
+                                {
+                                    source.Dispose();
+                                }
+                            }
                         }
                     }
                 }
