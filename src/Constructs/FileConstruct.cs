@@ -13,22 +13,18 @@ namespace AutoMate.Plugins.Cryptography.Constructs
             set { sourceLocation = value; }
         }
 
-        /// <summary>
-        /// The field names do not match the properties: Signer is stored in destinationLocation and
-        /// Recipient in signType, while Destination has its own field.
-        /// </summary>
-        private string destinationLocation;
+        private string signer;
         public string Signer
         {
-            get { return destinationLocation; }
-            set { destinationLocation = value; }
+            get { return signer; }
+            set { signer = value; }
         }
         
-        private string signType;
+        private string recipient;
         public string Recipient
         {
-            get { return signType; }
-            set { signType = value; }
+            get { return recipient; }
+            set { recipient = value; }
         }
 
         private string destination;

@@ -95,15 +95,11 @@ namespace AutoMate.Plugins.Cryptography.Constructs
             set { sourceFiles = value; }
         }
 
-        /// <summary>
-        /// The public name SelfExtract differs from the backing field name; serialized or bound
-        /// data uses the property name.
-        /// </summary>
-        private bool advertiseCompressionAlgo;
+        private bool selfExtract;
         public bool SelfExtract
         {
-            get { return advertiseCompressionAlgo; }
-            set { advertiseCompressionAlgo = value; }
+            get { return selfExtract; }
+            set { selfExtract = value; }
         }
 
         private bool textCompatMode;
