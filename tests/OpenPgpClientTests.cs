@@ -54,10 +54,10 @@ namespace AutoMate.Plugins.Cryptography.Tests
         public void DecryptAndSign_SignerMissingFromVerifyingKeys_IsKeyNotFound()
         {
             EncryptAndSign(false, In("a.txt"));
-            Assert.Equal(new[] { "Valid", Alice }, Result(client.DecryptAndSign(DecryptAndVerify("alice@example.com"))));
+            Assert.Equal(new[] { "Valid", Alice }, Result(client.DecryptAndVerify(DecryptAndVerify("alice@example.com"))));
             Assert.Equal("text of a.txt", File.ReadAllText(Out("a.txt")));
 
-            Assert.Equal(new[] { "KeyNotFound", "Unknown Key" }, Result(client.DecryptAndSign(DecryptAndVerify("bob@example.com"))));
+            Assert.Equal(new[] { "KeyNotFound", "Unknown Key" }, Result(client.DecryptAndVerify(DecryptAndVerify("bob@example.com"))));
         }
 
         [Fact]

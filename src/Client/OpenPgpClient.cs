@@ -24,7 +24,7 @@ namespace AutoMate.Plugins.Cryptography.Client
     public class OpenPgpClient
     {
         /// <summary>
-        /// Generic the copyright message to embed in the .exe header.
+        /// The copyright message to embed in the .exe header.
         /// </summary>
         private const string COPYRIGHT = "AutoMate is copyright ©2016 by BrareRa, LLC. All rights reserved.";
 
@@ -48,9 +48,9 @@ namespace AutoMate.Plugins.Cryptography.Client
         /// <summary>
         /// Method to run the decryption and verification of the declared file(s).
         /// </summary>
-        /// <param name="construct">Construct of type <ste>DecryptAndVerifyConstruct</ste>.</param>
+        /// <param name="construct">Construct of type <see cref="DecryptAndVerifyConstruct"/>.</param>
         /// <returns>verify dataset for post proccessing.</returns>
-        public VerifyDataset DecryptAndSign(DecryptAndVerifyConstruct construct)
+        public VerifyDataset DecryptAndVerify(DecryptAndVerifyConstruct construct)
         {
             // This dataset is shared with the event handlers and is replaced on every call.
             this.verifyDataset = new VerifyDataset();
@@ -62,10 +62,10 @@ namespace AutoMate.Plugins.Cryptography.Client
             this.verifyDataset.SignType = SignType.NonDetached.ToString();
 
             // Instantiate the keyrings
-            TElPGPKeyring encryptionKeyring = new TElPGPKeyring();
+            TElPGPKeyring inputKeyring = new TElPGPKeyring();
             // Matching secret keys are copied into their own keyring, so the reader decrypts only
             // with the recipients named in the construct.
-            TElPGPKeyring signingKeyring = new TElPGPKeyring();
+            TElPGPKeyring decryptingKeyring = new TElPGPKeyring();
             // This keyring collects the signers' public keys. With AutoVerify it is replaced by
             // the whole loaded keyring.
             this.verifyKeyring = new TElPGPKeyring();
@@ -78,20 +78,20 @@ namespace AutoMate.Plugins.Cryptography.Client
                 if (!string.IsNullOrEmpty(construct.PublicKeyRing) && !string.IsNullOrEmpty(construct.SecretKeyRing))
                 {
                     // Load the keyrings
-                    encryptionKeyring.Load(construct.PublicKeyRing, construct.SecretKeyRing, true);
+                    inputKeyring.Load(construct.PublicKeyRing, construct.SecretKeyRing, true);
                 }
 
                 // Iterate the recipents
                 foreach (LegacyKey key in construct.Recipients)
                 {
                     // Get the index of the key
-                    int index = encryptionKeyring.FindSecretKeyByEmailAddress(key.KeyId, 0);
+                    int index = inputKeyring.FindSecretKeyByEmailAddress(key.KeyId, 0);
 
                     // Check if the key was found
                     if (index >= 0)
                     {
                         // Get the secret key
-                        TElPGPSecretKey secKey = encryptionKeyring.get_SecretKeys(index);
+                        TElPGPSecretKey secKey = inputKeyring.get_SecretKeys(index);
 
                         // Check if a specific key password was specified
                         if (!string.IsNullOrEmpty(key.Password))
@@ -108,7 +108,7 @@ namespace AutoMate.Plugins.Cryptography.Client
                         }
 
                         // Add the secret key
-                        signingKeyring.AddSecretKey(secKey);
+                        decryptingKeyring.AddSecretKey(secKey);
                     }
                     else
                     {
@@ -121,13 +121,13 @@ namespace AutoMate.Plugins.Cryptography.Client
                 foreach (LegacyKey key in construct.Signers)
                 {
                     // Get the index of the key
-                    int index = encryptionKeyring.FindPublicKeyByEmailAddress(key.KeyId, 0);
+                    int index = inputKeyring.FindPublicKeyByEmailAddress(key.KeyId, 0);
 
                     // Check if the key was found
                     if (index >= 0)
                     {
                         // Add the key
-                        this.verifyKeyring.AddPublicKey(encryptionKeyring.get_PublicKeys(index));
+                        this.verifyKeyring.AddPublicKey(inputKeyring.get_PublicKeys(index));
                     }
                     else
                     {
@@ -148,14 +148,14 @@ namespace AutoMate.Plugins.Cryptography.Client
                     // Set the passphrase
                     pgpReader.Passphrase = construct.Passphrase;
 
-                    // Set the encryption keyring
-                    pgpReader.DecryptingKeys = signingKeyring;
+                    // Set the decrypting keyring
+                    pgpReader.DecryptingKeys = decryptingKeyring;
 
                     // Check if AutoVerify was chosen
                     if (construct.AutoVerify)
                     {
                         // Set the signing keyring
-                        pgpReader.VerifyingKeys = this.verifyKeyring = encryptionKeyring;
+                        pgpReader.VerifyingKeys = this.verifyKeyring = inputKeyring;
                     }
                     else
                     {
@@ -195,12 +195,12 @@ namespace AutoMate.Plugins.Cryptography.Client
             finally
             {
                 // Clean up internal components
-                encryptionKeyring.Dispose();
-                // With AutoVerify, verifyKeyring refers to the same keyring as encryptionKeyring
+                inputKeyring.Dispose();
+                // With AutoVerify, verifyKeyring refers to the same keyring as inputKeyring
                 // when this cleanup runs.
                 this.verifyKeyring.Dispose();
                 // The keyrings are disposed even if a key lookup or the reader throws.
-                signingKeyring.Dispose();
+                decryptingKeyring.Dispose();
             }
 
             // Return the verify dataset
@@ -210,7 +210,7 @@ namespace AutoMate.Plugins.Cryptography.Client
         /// <summary>
         /// Method to run the encryption and signing of the declared file(s).
         /// </summary>
-        /// <param name="construct">Construct of type <ste>EncryptAndSignConstruct</ste>.</param>
+        /// <param name="construct">Construct of type <see cref="EncryptAndSignConstruct"/>.</param>
         public void EncryptAndSign(EncryptAndSignConstruct construct)
         {
             // Instantiate the keyrings
@@ -393,7 +393,7 @@ namespace AutoMate.Plugins.Cryptography.Client
                     pgpWriter.SignBufferingMethod = TSBPGPSignBufferingMethod.sbmBufferedSigning;
                     // The construct's enum and the library's algorithm constants diverge from
                     // index 5 upward, so values from 5 are shifted by two, as in Encrypt.
-                    pgpWriter.SymmetricKeyAlgorithm = (int)construct.SymmetricKeyAlgorithm + ((int)construct.SymmetricKeyAlgorithm >= 5 ? 2 : 0);
+                    pgpWriter.SymmetricKeyAlgorithm = (int)construct.SymmetricKeyAlgorithm + (construct.SymmetricKeyAlgorithm >= SymmetricKeyAlgo.AES128 ? 2 : 0);
 
                     // Check if hash algorithm specified
                     if (construct.HashAlgorithm != HashAlgo.Auto)
@@ -480,7 +480,7 @@ namespace AutoMate.Plugins.Cryptography.Client
         /// <summary>
         /// Method to run the signing of the declared file.
         /// </summary>
-        /// <param name="construct">Construct of type <ste>SignConstruct</ste>.</param>
+        /// <param name="construct">Construct of type <see cref="SignConstruct"/>.</param>
         public void Sign(SignConstruct construct)
         {
             // Instantiate the keyrings
@@ -686,7 +686,7 @@ namespace AutoMate.Plugins.Cryptography.Client
         /// <summary>
         /// Method to run the verification of the declared file and detached signature if applicapble.
         /// </summary>
-        /// <param name="construct">Construct of type <ste>VerifyConstruct</ste>.</param>
+        /// <param name="construct">Construct of type <see cref="VerifyConstruct"/>.</param>
         /// <returns>verify dataset for post proccessing.</returns>
         public VerifyDataset Verify(VerifyConstruct construct)
         {
@@ -796,7 +796,7 @@ namespace AutoMate.Plugins.Cryptography.Client
                             }
                         }
 
-                        // Configure the encryption keyring
+                        // Configure the decrypting keyring
                         pgpReader.DecryptingKeys = this.verifyKeyring;
 
                         // Check if not unpacking TAR
@@ -832,7 +832,7 @@ namespace AutoMate.Plugins.Cryptography.Client
                             this.verifyDataset.Destination = construct.Destination;
                         }
 
-                        // Configure the encryption keyring
+                        // Configure the decrypting keyring
                         pgpReader.DecryptingKeys = this.verifyKeyring;
 
                         // Decrypt and verify the file(s)
@@ -853,7 +853,7 @@ namespace AutoMate.Plugins.Cryptography.Client
             if (!string.IsNullOrEmpty(this.verifyDataset.Destination))
             {
                 // Trim extra whitespace
-                this.verifyDataset.Destination = this.verifyDataset.Destination.TrimEnd(new char[] { });
+                this.verifyDataset.Destination = this.verifyDataset.Destination.TrimEnd();
             }
 
             // Return the verify dataset
@@ -863,7 +863,7 @@ namespace AutoMate.Plugins.Cryptography.Client
         /// <summary>
         /// Method to run the encryption of the declared file(s).
         /// </summary>
-        /// <param name="construct">Construct of type <ste>EncryptConstruct</ste>.</param>
+        /// <param name="construct">Construct of type <see cref="EncryptConstruct"/>.</param>
         public void Encrypt(EncryptConstruct construct)
         {
             // Instantiate the keyrings
@@ -980,7 +980,7 @@ namespace AutoMate.Plugins.Cryptography.Client
                     pgpWriter.SymmetricKeyAlgorithm = (int)construct.SymmetricKeyAlgorithm;
 
                     // Check the symKey enumerations to properly set SBPGP properties. (workaround for vendor API)
-                    if (pgpWriter.SymmetricKeyAlgorithm >= 5)
+                    if (pgpWriter.SymmetricKeyAlgorithm >= (int)SymmetricKeyAlgo.AES128)
                     {
                         // The construct's enum and the library's algorithm constants diverge from
                         // index 5 upward. Values 0 to 4 pass through unchanged, while 5 becomes 7,
@@ -1057,14 +1057,14 @@ namespace AutoMate.Plugins.Cryptography.Client
         /// <summary>
         /// Method to run the decryption of the declared file.
         /// </summary>
-        /// <param name="construct">Construct of type <ste>DecryptConstruct</ste>.</param>
+        /// <param name="construct">Construct of type <see cref="DecryptConstruct"/>.</param>
         public void Decrypt(DecryptConstruct construct)
         {
             // Instantiate the keyrings
-            TElPGPKeyring encryptionKeyring = new TElPGPKeyring();
+            TElPGPKeyring inputKeyring = new TElPGPKeyring();
             // Only recipients' secret keys found by email are placed here for decryption. Their
             // passwords override the main key and all subkeys.
-            TElPGPKeyring signingKeyring = new TElPGPKeyring();
+            TElPGPKeyring decryptingKeyring = new TElPGPKeyring();
 
             // Without both keyring paths nothing is loaded, so any listed recipient throws
             // KeyNotFound.
@@ -1074,20 +1074,20 @@ namespace AutoMate.Plugins.Cryptography.Client
                 if (!string.IsNullOrEmpty(construct.PublicKeyRing) && !string.IsNullOrEmpty(construct.SecretKeyRing))
                 {
                     // Load the keyrings
-                    encryptionKeyring.Load(construct.PublicKeyRing, construct.SecretKeyRing, true);
+                    inputKeyring.Load(construct.PublicKeyRing, construct.SecretKeyRing, true);
                 }
 
                 // Iterate the recipents
                 foreach (LegacyKey key in construct.Recipients)
                 {
                     // Get the index of the key
-                    int index = encryptionKeyring.FindSecretKeyByEmailAddress(key.KeyId, 0);
+                    int index = inputKeyring.FindSecretKeyByEmailAddress(key.KeyId, 0);
 
                     // Check if the key was found
                     if (index >= 0)
                     {
                         // Get the secret key
-                        TElPGPSecretKey secKey = encryptionKeyring.get_SecretKeys(index);
+                        TElPGPSecretKey secKey = inputKeyring.get_SecretKeys(index);
 
                         // Check if a specific key password was specified
                         if (!string.IsNullOrEmpty(key.Password))
@@ -1104,7 +1104,7 @@ namespace AutoMate.Plugins.Cryptography.Client
                         }
 
                         // Add the secret key
-                        signingKeyring.AddSecretKey(secKey);
+                        decryptingKeyring.AddSecretKey(secKey);
                     }
                     else
                     {
@@ -1128,8 +1128,8 @@ namespace AutoMate.Plugins.Cryptography.Client
                         // Set the passphrase
                         pgpReader.Passphrase = construct.Passphrase;
 
-                        // Set the encryption keyring
-                        pgpReader.DecryptingKeys = signingKeyring;
+                        // Set the decrypting keyring
+                        pgpReader.DecryptingKeys = decryptingKeyring;
 
                         // Load the source file stream
                         using (FileStream fileSource = new FileStream(construct.Source, FileMode.Open))
@@ -1146,8 +1146,8 @@ namespace AutoMate.Plugins.Cryptography.Client
                         // Set the passphrase
                         pgpReader.Passphrase = construct.Passphrase;
 
-                        // Set the encryption keyring
-                        pgpReader.DecryptingKeys = signingKeyring;
+                        // Set the decrypting keyring
+                        pgpReader.DecryptingKeys = decryptingKeyring;
 
                         // Decrypt and verify the file(s)
                         pgpReader.DecryptAndVerifyFile(construct.Source);     
@@ -1157,9 +1157,9 @@ namespace AutoMate.Plugins.Cryptography.Client
             finally
             {
                 // Clean up internal components
-                encryptionKeyring.Dispose();
+                inputKeyring.Dispose();
                 // Both keyrings are released even if decryption throws.
-                signingKeyring.Dispose();
+                decryptingKeyring.Dispose();
             }
         }
         #endregion
@@ -1176,36 +1176,28 @@ namespace AutoMate.Plugins.Cryptography.Client
             // The key is passed by ref into the lookup, which fills it in when the signer's key ID
             // is present in the verify keyring.
             TElPGPCustomPublicKey publicKey = null;
-            TElPGPPublicKey publicKeyModified;
+            TElPGPPublicKey primaryKey;
 
             // Iterate the signatures
             for (int i = 0; i < Signatures.Length; i++)
             {
                 // Get the public key
-                int index = this.verifyKeyring.FindPublicKeyByID(Signatures[i].SignerKeyID(), ref publicKey, 0);
+                this.verifyKeyring.FindPublicKeyByID(Signatures[i].SignerKeyID(), ref publicKey, 0);
 
                 // Check if the publickey exists
                 if (publicKey != null)
                 {
-                    // Check if able to assign
-                    if (publicKey is TElPGPPublicKey)
-                    {
-                        // Only a primary public key carries user IDs. Any other custom key type
-                        // falls through to "Unknown Key".
-                        publicKeyModified = publicKey as TElPGPPublicKey;
-                    }
-                    else
-                    {
-                        publicKeyModified = null;
-                    }
+                    // Only a primary public key carries user IDs. Any other custom key type
+                    // falls through to "Unknown Key".
+                    primaryKey = publicKey as TElPGPPublicKey;
 
-                    if (publicKeyModified != null)
+                    if (primaryKey != null)
                     {
                         // Check has userids
-                        if (publicKeyModified.UserIDCount > 0)
+                        if (primaryKey.UserIDCount > 0)
                         {
                             // Set the name
-                            this.verifyDataset.Signature = publicKeyModified.get_UserIDs(0).Name;
+                            this.verifyDataset.Signature = primaryKey.get_UserIDs(0).Name;
                         }
                         else
                         {

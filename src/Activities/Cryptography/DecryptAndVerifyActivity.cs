@@ -73,7 +73,7 @@ namespace AutoMate.Plugins.Cryptography.Activities.Cryptography
                 run.Verify(construct.Source, construct.Destination, () =>
                 {
                     StepFiles.CheckOverwrite(binder, construct.Source, construct.Destination);
-                    return new OpenPgpClient().DecryptAndSign(construct);
+                    return new OpenPgpClient().DecryptAndVerify(construct);
                 });
             }
             run.Finish(args.Context, binder.ResultDataset, StepRun.As(CryptographyErrors.DecryptAndVerifyFailed));
