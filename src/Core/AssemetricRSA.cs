@@ -52,10 +52,9 @@ namespace AutoMate.Plugins.Cryptography.Core
 
         private static RSA ReadKeypair(String filename)
         {
-            string keyFile = filename;
-            if (!File.Exists(keyFile)) return null;
+            if (!File.Exists(filename)) return null;
 
-            string xml = ReadTextFile(keyFile);
+            string xml = ReadTextFile(filename);
 
             // The key is read from the XML format used by RSA.ToXmlString.
             RSA rsa = RSA.Create();
@@ -131,14 +130,14 @@ namespace AutoMate.Plugins.Cryptography.Core
 
             RSAPKCS1KeyExchangeDeformatter def =
                 new RSAPKCS1KeyExchangeDeformatter(rsa);
-            byte[] ekey = def.DecryptKeyExchange(key);
+            byte[] sessionKey = def.DecryptKeyExchange(key);
 
             // The IV length comes from the default symmetric algorithm, so both sides must use the
             // same default.
             byte[] iv = new byte[sma.IV.Length];
             Buffer.BlockCopy(input, key.Length, iv, 0, iv.Length);
 
-            ICryptoTransform ict = sma.CreateDecryptor(ekey, iv);
+            ICryptoTransform ict = sma.CreateDecryptor(sessionKey, iv);
 
             byte[] data = ict.TransformFinalBlock(input, key.Length + iv.Length,
                 input.Length - (key.Length + iv.Length));

@@ -89,7 +89,7 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
             KeyContainerName = p.GetString(PKeyContainerName);
             // User is the default level, and Save writes the level only for Machine, so a missing
             // entry reads back as User.
-            KeyContainerLevel = p.GetEnum<KeyContainerLevel>(PKeyContainerLevel, AutoMate.Plugins.Cryptography.Actions.KeyContainerLevel.User, false);
+            KeyContainerLevel = p.GetEnum<KeyContainerLevel>(PKeyContainerLevel, KeyContainerLevel.User, false);
             KeySize = p.GetString(PKeySize, DKeySize);
         }
 

@@ -418,17 +418,17 @@ namespace AutoMate.Plugins.Cryptography.Binders.Cryptography
             // in that one case.
             EncryptionType = p.GetEnum<LegacyEncryptType>(PLegacyEncryptType, LegacyEncryptType.OpenPgpPassphrase);
 
-            string pphrase;
+            string passphrase;
             // The older password key is read first, so when both keys exist the password wins.
             // Either value is passed through context.Decrypt before use.
             if (p.Has(PPassword))
-                pphrase = context.Decrypt(p.GetString(PPassword));
+                passphrase = context.Decrypt(p.GetString(PPassword));
             else if (p.Has(PPassphrase))
-                pphrase = context.Decrypt(p.GetString(PPassphrase));
-            else pphrase = string.Empty;
+                passphrase = context.Decrypt(p.GetString(PPassphrase));
+            else passphrase = string.Empty;
 
             // An empty result leaves Passphrase as it was instead of clearing it.
-            if (!string.IsNullOrEmpty(pphrase)) Passphrase = pphrase;
+            if (!string.IsNullOrEmpty(passphrase)) Passphrase = passphrase;
 
             PgpArmor = p.GetBoolean(PArmor);
             Compress = p.GetBoolean(PCompress, true);
