@@ -51,7 +51,7 @@ namespace AutoMate.Plugins.Cryptography.Tests
         }
 
         [Fact]
-        public void DecryptAndSign_SignerMissingFromVerifyingKeys_IsKeyNotFound()
+        public void DecryptAndVerify_SignerMissingFromVerifyingKeys_IsKeyNotFound()
         {
             EncryptAndSign(false, In("a.txt"));
             Assert.Equal(new[] { "Valid", Alice }, Result(client.DecryptAndVerify(DecryptAndVerify("alice@example.com"))));
